@@ -280,8 +280,7 @@ namespace UnityEngine
     public static class Physics
     {
         /// <summary>
-        /// The nearest collider on a layer in the mask that the ray meets within maxDistance. A ray
-        /// that starts inside a box hits it at distance 0.
+        /// The nearest collider on a layer in the mask that the ray meets within maxDistance.
         /// </summary>
         public static bool Raycast(
             Vector3 origin,
@@ -305,15 +304,16 @@ namespace UnityEngine
                 float[] low = { box.center.x - box.size.x / 2f, box.center.y - box.size.y / 2f, box.center.z - box.size.z / 2f };
                 float[] high = { box.center.x + box.size.x / 2f, box.center.y + box.size.y / 2f, box.center.z + box.size.z / 2f };
                 // Slab test: the ray is inside the box between the latest entry and the earliest exit.
-                float enter = 0f;
-                float exit = maxDistance;
-                for (int axis = 0; axis < 3 && enter <= exit; axis++)
+                float enter = float.NegativeInfinity;
+                float exit = float.PositiveInfinity;
+                for (int axis = 0; axis < 3; axis++)
                 {
                     if (MathF.Abs(along[axis]) < 1e-6f)
                     {
+                        // Parallel to this slab, so never entering it when starting outside.
                         if (from[axis] < low[axis] || from[axis] > high[axis])
                         {
-                            exit = -1f;
+                            enter = float.PositiveInfinity;
                         }
                         continue;
                     }
@@ -322,7 +322,9 @@ namespace UnityEngine
                     enter = MathF.Max(enter, MathF.Min(t1, t2));
                     exit = MathF.Min(exit, MathF.Max(t1, t2));
                 }
-                if (enter <= exit && (hitInfo.collider == null || enter < hitInfo.distance))
+                // As in Unity, a ray that starts inside a box does not report it.
+                if (enter > 0f && enter <= exit && enter <= maxDistance
+                    && (hitInfo.collider == null || enter < hitInfo.distance))
                 {
                     hitInfo.collider = box;
                     hitInfo.distance = enter;
