@@ -13,7 +13,7 @@ namespace FlashlightAntifog.Host
 {
     public sealed class Level
     {
-        public const float FrameTime = 0.02f;   // 50 frames a second
+        private const float FrameTime = 0.02f;  // 50 frames a second
         public readonly List<PlayerAgent> Players = new List<PlayerAgent>();
         private readonly List<FogSphereAllocator> _repeller = new List<FogSphereAllocator>();
         private uint _lastBlock;
