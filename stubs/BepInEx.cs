@@ -103,10 +103,11 @@ namespace BepInEx.Configuration
                 return entry;
             }
             entry.Value = defaultValue;
+            string shown = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
             string text = _lastSection == section ? "" : "[" + section + "]" + Environment.NewLine + Environment.NewLine;
             text += "## " + description + Environment.NewLine
-                + "# Default value: " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture) + Environment.NewLine
-                + key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture) + Environment.NewLine
+                + "# Default value: " + shown + Environment.NewLine
+                + key + " = " + shown + Environment.NewLine
                 + Environment.NewLine;
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             File.AppendAllText(_path, text);

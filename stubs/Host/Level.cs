@@ -77,7 +77,6 @@ namespace FlashlightAntifog.Host
             GameObject box = new GameObject();
             box.layer = layer;
             box.transform.parent = parent;
-            box.transform.position = center;
             Collider collider = box.AddComponent<Collider>();
             collider.center = center;
             collider.size = size;
