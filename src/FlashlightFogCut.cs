@@ -157,6 +157,7 @@ namespace FlashlightAntifog
 
         private bool _loggedBudget;
         private bool _loggedFailure;
+        private bool _loggedSlots;
 
         private void LogBudgetOnce()
         {
@@ -319,6 +320,7 @@ namespace FlashlightAntifog
                 // flood the log.
                 if (_loggedFailure)
                 {
+                    ReleaseUnused();
                     return;
                 }
                 _loggedFailure = true;
@@ -1594,9 +1596,9 @@ namespace FlashlightAntifog
             bool fresh = !allocator.IsAllocated;
             if (fresh && !allocator.TryAllocate())
             {
-                if (!_loggedFailure)
+                if (!_loggedSlots)
                 {
-                    _loggedFailure = true;
+                    _loggedSlots = true;
                     Plugin.Logger.LogWarning(
                         "No free fog-sphere slot for the flashlight. A repeller or turbine "
                         + "is using the remaining slots.");
