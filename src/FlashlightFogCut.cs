@@ -318,13 +318,11 @@ namespace FlashlightAntifog
             {
                 // Only the first exception is logged, so a fault that repeats every frame does not
                 // flood the log.
-                if (_loggedFailure)
+                if (!_loggedFailure)
                 {
-                    ReleaseUnused();
-                    return;
+                    _loggedFailure = true;
+                    Plugin.Logger.LogError("Flashlight fog cut failed: " + ex);
                 }
-                _loggedFailure = true;
-                Plugin.Logger.LogError("Flashlight fog cut failed: " + ex);
                 ReleaseUnused();
             }
         }
