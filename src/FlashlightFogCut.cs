@@ -217,12 +217,12 @@ namespace FlashlightAntifog
                     return;
                 }
 
-                // Scaled by 8, so a console value of 0.5 writes density 4. The zero test below
-                // uses CastMoveSqr as its threshold, so any magnitude under 0.0001 counts as zero.
+                // Scaled by 8, so a console value of 0.5 writes density 4. Any magnitude under
+                // 0.0001 counts as zero.
                 float density = Plugin.CutDensity.Value * DensityScale;
 
                 // Density zero is no pass at all, so the sphere is switched off
-                if (Mathf.Abs(density) < CastMoveSqr)
+                if (Mathf.Abs(density) < 0.0001f)
                 {
                     ClearSites();
                     ReleaseUnused();
@@ -285,9 +285,9 @@ namespace FlashlightAntifog
                 {
                     dt = 0f;
                 }
-                else if (dt > CastInterval)
+                else if (dt > 0.1f)
                 {
-                    dt = CastInterval;
+                    dt = 0.1f;
                 }
 
                 // Negative settings are treated as zero. Zero delay means full charge at once, and
@@ -391,7 +391,7 @@ namespace FlashlightAntifog
                 }
             }
 
-            if (!pointed || direction.sqrMagnitude < CastMoveSqr)
+            if (!pointed || direction.sqrMagnitude < 0.0001f)
             {
                 return false;
             }
@@ -453,7 +453,7 @@ namespace FlashlightAntifog
             if (light != null)
             {
                 // Ranges of 1 m or less are ignored, so the 20 m default stands.
-                if (light.range > ReferenceBrightness)
+                if (light.range > 1f)
                 {
                     hardwareRange = light.range;
                 }
@@ -713,7 +713,7 @@ namespace FlashlightAntifog
             }
             Transform node = collider.transform;
             // The parent walk stops after 32 levels.
-            for (int depth = 0; node != null && depth < MaxSites; depth++, node = node.parent)
+            for (int depth = 0; node != null && depth < 32; depth++, node = node.parent)
             {
                 if (node == holder)
                 {
@@ -789,7 +789,7 @@ namespace FlashlightAntifog
             // often catches a weak value that the inventory only corrects a moment
             // later, and a one-shot log then confidently reports the wrong throw.
             bool changed =
-                Mathf.Abs(_loggedBrightness - brightness) > MinRadius
+                Mathf.Abs(_loggedBrightness - brightness) > 0.2f
                 || Mathf.Abs(_loggedRange - _beamRange) > 2f;
             // At most four lines per session: the first one, then up to three when brightness
             // moves by 0.2 or throw by 2 m since the last line.
@@ -898,8 +898,7 @@ namespace FlashlightAntifog
             // At most 62 percent of the spacing, and at most three quarters of the
             // site's own radius, but never below the floor.
             float fromSite = radius * 0.62f;
-            // NearSkip is reused here only as the factor 0.75.
-            float fromOwn = site.Radius * NearSkip;
+            float fromOwn = site.Radius * 0.75f;
             float measured = fromOwn < fromSite ? fromOwn : fromSite;
 
             float floor = radius * 0.35f;
@@ -1024,7 +1023,7 @@ namespace FlashlightAntifog
                     // Fade climbs back by at least dt/0.2 per pass, so a returning beam restores
                     // full brightness within 0.2 seconds even with a long delay. With dt 0.02 that
                     // is 0.1 per pass.
-                    float level = dt / MinRadius;
+                    float level = dt / 0.2f;
                     if (level < rise)
                     {
                         level = rise;
@@ -1238,7 +1237,7 @@ namespace FlashlightAntifog
         private static bool Visible(ref Site site)
         {
             // Both charge and fade must exceed 0.02.
-            return site.Alive && site.Charge > RadiusEpsilon && site.Fade > RadiusEpsilon;
+            return site.Alive && site.Charge > 0.02f && site.Fade > 0.02f;
         }
 
         // Whether a site will end up with a sphere, so the budget counts what
@@ -1566,7 +1565,7 @@ namespace FlashlightAntifog
 
             if (!written.Valid || !written.RadianceSet)
             {
-                allocator.SetRadiance(Color.white, RadiusEpsilon);
+                allocator.SetRadiance(Color.white, 0.02f);
                 written.RadianceSet = true;
             }
 
