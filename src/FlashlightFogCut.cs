@@ -742,8 +742,8 @@ namespace FlashlightAntifog
             // Unshared beams keep their own budget, so the other half of the pool
             // is never spent before they have been given a turn
             int room = shared
-                ? (MaxBeam)
-                : (MaxBeam - _sampleCount);
+                ? MaxBeam
+                : MaxBeam - _sampleCount;
             // Shared beams get up to 12 each, but never more than what is left of the 48.
             if (shared)
             {
@@ -793,7 +793,7 @@ namespace FlashlightAntifog
                 || Mathf.Abs(_loggedRange - _beamRange) > 2f;
             // At most four lines per session: the first one, then up to three when brightness
             // moves by 0.2 or throw by 2 m since the last line.
-            if (_beamLogs < 4 && (_beamLogs == 0 | changed))
+            if (_beamLogs < 4 && (_beamLogs == 0 || changed))
             {
                 _beamLogs++;
                 _loggedBrightness = brightness;
@@ -856,22 +856,21 @@ namespace FlashlightAntifog
                 // centre 26.97 the radius is 0.68.
                 int last = _sampleCount - 1;
                 float along = Vector3.Dot(_samples[last].Position - origin, direction);
-                float thinning = reach - along;
+                float toStop = reach - along;
 
                 float end = _samples[last].Radius;
-                if (end < thinning)
+                if (end < toStop)
                 {
-                    end = thinning;
+                    end = toStop;
                 }
                 if (end > headroom)
                 {
                     end = headroom;
                 }
 
-                float space = reach - along;
-                if (end > space)
+                if (end > toStop)
                 {
-                    end = space;
+                    end = toStop;
                 }
                 if (end < MinRadius)
                 {
