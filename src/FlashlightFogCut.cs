@@ -404,9 +404,9 @@ namespace FlashlightAntifog
             // result is held to 4 to 64 m, both scaled by the same modifier, and 28 becomes a
             // reach of 27.65 after the 0.35 head start.
             float modifier = Modifier(Plugin.CutLength.Value);
-            float brighter = ReferenceReach * Mathf.Sqrt(brightness / ReferenceBrightness) * modifier;
-            float dimmer = hardwareRange * modifier;
-            float clear = brighter > dimmer ? brighter : dimmer;
+            float byBrightness = ReferenceReach * Mathf.Sqrt(brightness / ReferenceBrightness) * modifier;
+            float byThrow = hardwareRange * modifier;
+            float clear = byBrightness > byThrow ? byBrightness : byThrow;
 
             float floor = MinClear * modifier;
             if (clear < floor)
@@ -888,26 +888,26 @@ namespace FlashlightAntifog
             // At radius setting 1 the spacing is 3.12, so a site of radius 2.6 gets min(1.95,
             // 1.93) = 1.93. A site of radius 0.68 would get 0.51, which is raised to the floor of
             // 1.09.
-            float radius = TunnelRadius * Modifier(Plugin.CutRadius.Value) * Overlap;
-            if (radius < MinRadius)
+            float spacing = TunnelRadius * Modifier(Plugin.CutRadius.Value) * Overlap;
+            if (spacing < MinRadius)
             {
-                radius = MinRadius;
+                spacing = MinRadius;
             }
 
             // At most 62 percent of the spacing, and at most three quarters of the
             // site's own radius, but never below the floor.
-            float fromSite = radius * 0.62f;
+            float fromSpacing = spacing * 0.62f;
             float fromOwn = site.Radius * 0.75f;
-            float measured = fromOwn < fromSite ? fromOwn : fromSite;
+            float measured = fromOwn < fromSpacing ? fromOwn : fromSpacing;
 
-            float floor = radius * 0.35f;
+            float floor = spacing * 0.35f;
             if (floor < 0.35f)
             {
                 floor = 0.35f;
             }
-            if (floor > fromSite)
+            if (floor > fromSpacing)
             {
-                floor = fromSite;
+                floor = fromSpacing;
             }
             if (measured < floor)
             {
@@ -1359,14 +1359,14 @@ namespace FlashlightAntifog
             // Three cases. b holds a, or they share a centre: a takes b's size if larger. They
             // partly overlap: a is refitted around both. a holds b: a is left as it is.
             bool contains = distance < 0.001f || distance + a.Radius <= b.Radius;
-            bool covers = distance >= 0.001f && distance + b.Radius > a.Radius && distance + a.Radius > b.Radius;
+            bool overlaps = distance >= 0.001f && distance + b.Radius > a.Radius && distance + a.Radius > b.Radius;
 
             if (contains && b.Radius > a.Radius)
             {
                 a.Position = b.Position;
                 a.Radius = b.Radius;
             }
-            else if (covers)
+            else if (overlaps)
             {
                 // For radii 2 and 1 at distance 2, the joined radius is 2.5, and the centre moves
                 // 0.5 toward b.
