@@ -14,7 +14,6 @@ namespace FlashlightAntifog.Host
     public sealed class Level
     {
         private const float FrameTime = 0.02f;  // 50 frames a second
-        public readonly List<PlayerAgent> Players = new List<PlayerAgent>();
         private readonly List<FogSphereAllocator> _repeller = new List<FogSphereAllocator>();
         private uint _lastBlock;
 
@@ -47,10 +46,10 @@ namespace FlashlightAntifog.Host
                     AddPlayer(word[1] == "local", Vector(word, 2), Number(word[5]), Number(word[6]), Number(word[7]));
                     break;
                 case "face":
-                    Face(Players[(int)Number(word[1]) - 1], Number(word[2]));
+                    Face(PlayerManager.PlayerAgentsInLevel[(int)Number(word[1]) - 1], Number(word[2]));
                     break;
                 case "light":
-                    Switch(Players[(int)Number(word[1]) - 1], word[2] == "on");
+                    Switch(PlayerManager.PlayerAgentsInLevel[(int)Number(word[1]) - 1], word[2] == "on");
                     break;
                 case "repeller":
                     Repel((int)Number(word[1]));
@@ -129,7 +128,6 @@ namespace FlashlightAntifog.Host
             };
 
             AddBox(body.transform, position + new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.6f), LayerMask.NameToLayer("PlayerSynced"));
-            Players.Add(agent);
             PlayerManager.PlayerAgentsInLevel.Add(agent);
             Switch(agent, true);
             Face(agent, facing);
